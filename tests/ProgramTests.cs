@@ -48,18 +48,11 @@ class Folder
 
 public class VerifyOnly
 {
-    [Fact]
-    public void RefusesManifestNotSignedWithReleaseKey()
-    {
-        var folder = new Folder();
-        Assert.Equal(1, folder.Run(["--verify-only", .. Folder.Files]));
-        Assert.EndsWith(" Invalid update signature.", folder.Result);
-    }
-
     [Theory]
+    [InlineData(Folder.KeyId, 0, "Invalid update signature.")]
     [InlineData(Folder.KeyId, 128 * 1024, "Manifest too large.")]
     [InlineData("other-key-1", 0, "Unknown signing key.")]
-    public void RefusesBeforeSignatureCheck(string keyId, int padding, string reason)
+    public void RefusesManifest(string keyId, int padding, string reason)
     {
         var folder = new Folder(keyId, padding);
         Assert.Equal(1, folder.Run(["--verify-only", .. Folder.Files]));
