@@ -70,9 +70,9 @@ class Program
             throw new Exception("This update is not newer than the installed app.");
         var primary = "DaldaRix-Asistan-Setup-" + release.version + ".exe";
         var fallback = "WeltaVio-Setup-" + release.version + ".exe";
-        var primaryUrl = release.url == "https://www.daldarix.com/updates/" + primary;
-        var fallbackUrl = release.url == "https://updates-mirror.example/showcase/updates/" + fallback;
-        if (!(primaryUrl || fallbackUrl) || release.size <= 0 || release.size > 768L * 1024 * 1024
+        var isPrimaryUrl = release.url == "https://www.daldarix.com/updates/" + primary;
+        var isFallbackUrl = release.url == "https://updates-mirror.example/showcase/updates/" + fallback;
+        if (!(isPrimaryUrl || isFallbackUrl) || release.size <= 0 || release.size > 768L * 1024 * 1024
             || release.sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(
                 release.sha256, @"^[a-f0-9]{64}$"))
             throw new Exception("Invalid release metadata.");
@@ -80,7 +80,7 @@ class Program
         if (double.IsNaN(release.published_at) || release.published_at > now + 86400
             || release.published_at < now - 86400 * 366)
             throw new Exception("Invalid release date.");
-        if (Path.GetFileName(package) != (primaryUrl ? primary : fallback)
+        if (Path.GetFileName(package) != (isPrimaryUrl ? primary : fallback)
             || Path.GetDirectoryName(Path.GetFullPath(package))
                != Path.GetDirectoryName(Path.GetFullPath(manifest)))
             throw new Exception("Unexpected update path.");
